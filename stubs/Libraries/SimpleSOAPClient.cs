@@ -61,7 +61,7 @@ namespace SimpleSOAPClient
         }
       }
 
-      var body = XmlHelpers.FromEnvelope(answer);
+      var body = XmlHelpers.FromEnvelope(XElement.Parse(answer));
       if (body.Name == XmlHelpers.Soap + "Fault")
       {
         throw new FaultException((string)body.Element("faultcode"), (string)body.Element("faultstring"));
@@ -126,6 +126,6 @@ namespace SimpleSOAPClient.Helpers
       => new(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap),
         headers == null ? null : new XElement(Soap + "Header", headers), new XElement(Soap + "Body", body));
 
-    public static XElement FromEnvelope(string text) => XElement.Parse(text).Element(Soap + "Body").Elements().First();
+    public static XElement FromEnvelope(XElement envelope) => envelope.Element(Soap + "Body").Elements().First();
   }
 }
