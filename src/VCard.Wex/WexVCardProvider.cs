@@ -447,6 +447,10 @@ namespace VCard.Wex
       {
         var (reference, error) = await WexCancel(card, reason, ct).ConfigureAwait(false);
         errorInfo += error;
+        if (reference == null)
+        {
+          return new CardCancelResult(ret, errorInfo);
+        }
 
         card.Cancelled = DateTime.UtcNow;
         card.CancelTransactionId = reference;

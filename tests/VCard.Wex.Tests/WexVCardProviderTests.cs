@@ -108,9 +108,8 @@ namespace VCard.Wex.Tests
       Assert.Same(card, _context.Get<VirtualCard>(card.Id));
       Assert.NotNull(card.Cancelled);
       Assert.Equal("R1".GetHashCode().ToString(), card.CancelTransactionId);
-      Assert.Equal((CardCancelResultEnum.Ok, "Invalid username or password"), (refused.Result, refused.ErrorInfo));
-      Assert.NotNull(refusedCard.Cancelled);
-      Assert.Null(refusedCard.CancelTransactionId);
+      Assert.Equal((CardCancelResultEnum.Failed, "Invalid username or password"), (refused.Result, refused.ErrorInfo));
+      Assert.Null(refusedCard.Cancelled);
     }
 
     [Fact]
