@@ -240,8 +240,6 @@ namespace VCard.Wex
         }, null, ct).ConfigureAwait(false);
         var responseCode = response?.ResponseCode;
         var description = response?.Description ?? "No answer from WEX web-service.";
-        var gdsCardType = response?.GdsCardType;
-
 
         if (responseCode == "WEX-DAT-0000")
         {

@@ -83,7 +83,7 @@ namespace WexPaymentService
 
     createPaymentResponse Create(createPayment request)
     {
-      var response = new createPaymentResponse { GdsCardType = request.GdsCardType };
+      var response = new createPaymentResponse();
       response.ResponseCode = Check(request.Username, request.Password, request.AmountSpecified && request.Currency != null);
       if (response.ResponseCode == Successful && request.Amount > _balance)
       {

@@ -105,8 +105,6 @@ namespace webservices.Wex
     public string ExpiryYear { get; set; }
 
     public string ExpiryMonth { get; set; }
-
-    public string GdsCardType { get; set; }
   }
 
   public class closePayment
