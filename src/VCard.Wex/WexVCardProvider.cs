@@ -391,8 +391,7 @@ namespace VCard.Wex
 
     public async Task<(string reference, string errorInfo)> WexCancel(VirtualCard card, VCardCancellationReason reason, CancellationToken ct)
     {
-      var sequence = card.CardReference.GetHashCode();
-      var reference = sequence.ToString();
+      var reference = card.CardReference.GetHashCode().ToString();
       var uniqueId = card.ProviderCardReference;
 
       using var soapClient = CreateSoapClient();
